@@ -65,6 +65,13 @@ namespace ActiveDirectoryLib.Tests
         }
 
         [Fact]
+        public void GetUserPropertyValue_AnswersDisplayNameOfLocalAccount()
+        {
+            Assert.Equal(LocalFullName, new AccountInfo().GetUserPropertyValue(
+                Environment.MachineName + "\\" + LocalAccount, "displayName"));
+        }
+
+        [Fact]
         public void GetUsers_ListsPeopleWithMailMatchingSurname()
         {
             var info = new AccountInfo();

@@ -42,7 +42,7 @@ namespace ActiveDirectoryLib
                 if (Environment.MachineName.ToLower().Equals(nameSplit[0].ToLower()))
                 {
                     if (propertyName.Equals("displayName"))
-                        return GetDisplayName(userName);
+                        return GetLocalDisplayName(userName);
                     else
                         return string.Empty;
                 }
