@@ -49,6 +49,7 @@ namespace System.DirectoryServices
                 {
                     var entry = entries.next();
                     var result = new SearchResult();
+                    // Windows adds the entry's ADsPath to every result.
                     result.Properties.Add("adspath", new ResultPropertyValueCollection { "LDAP://" + uri.Authority + "/" + entry.DN });
                     foreach (LdapAttribute attribute in entry.getAttributeSet())
                     {

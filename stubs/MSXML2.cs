@@ -41,22 +41,26 @@ namespace MSXML2
 
     internal class DOMElement : IXMLDOMElement
     {
-        public readonly XmlElement Element;
+        private readonly XmlElement _element;
+        public XmlElement Element
+        {
+            get { return _element; }
+        }
 
         public DOMElement(XmlElement element)
         {
-            Element = element;
+            _element = element;
         }
 
         public IXMLDOMElement appendChild(IXMLDOMElement newChild)
         {
-            Element.AppendChild(((DOMElement)newChild).Element);
+            _element.AppendChild(((DOMElement)newChild).Element);
             return newChild;
         }
 
         public void setAttribute(string name, object value)
         {
-            Element.SetAttribute(name, Convert.ToString(value));
+            _element.SetAttribute(name, Convert.ToString(value));
         }
     }
 }

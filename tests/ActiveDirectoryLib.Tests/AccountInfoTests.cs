@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Xml;
-using ActiveDirectoryLib;
 using MSXML2;
 using Xunit;
 
