@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using MSXML2;
 using Xunit;
@@ -80,7 +81,7 @@ namespace ActiveDirectoryLib.Tests
             Assert.Equal(2, users.Count);
 
             info.GetUsers("Do*", out document);
-            var user = (XmlElement)Load(document).SelectSingleNode("/Users/User");
+            var user = (XmlElement)Assert.Single(Load(document).SelectNodes("/Users/User").Cast<XmlNode>());
             Assert.Equal("John Doe", user.GetAttribute("Name"));
             Assert.Equal("jdoe", user.GetAttribute("UserName"));
             Assert.Equal("John Doe", user.GetAttribute("DisplayName"));
