@@ -45,13 +45,18 @@ namespace ActiveDirectoryLib.Tests
             var info = new AccountInfo();
             Assert.Equal("John Doe", info.GetDisplayName("jdoe"));
             Assert.Equal("John Doe", info.GetDisplayName("EXAMPLE\\jdoe"));
+            // A computer account has no displayName.
+            Assert.Equal("SRV01$", info.GetDisplayName("SRV01$"));
             Assert.Equal(LocalFullName, info.GetDisplayName(Environment.MachineName + "\\" + LocalAccount));
         }
 
         [Fact]
-        public void GetUserName_NamesWellKnownSid()
+        public void GetUserName_NamesWellKnownSidAndSetsLastErrorForBadSid()
         {
-            Assert.Equal("BUILTIN\\Administrators", new AccountInfo().GetUserName("S-1-5-32-544"));
+            var info = new AccountInfo();
+            Assert.Equal("BUILTIN\\Administrators", info.GetUserName("S-1-5-32-544"));
+            Assert.Equal(string.Empty, info.GetUserName("S-1-X"));
+            Assert.False(string.IsNullOrEmpty(info.LastError));
         }
 
         [Fact]

@@ -136,7 +136,7 @@ namespace ActiveDirectoryLib
                 SearchResult result = directorySearcher.FindOne();
                 if (result != null)
                 {
-                    if (result.Properties.Count > 0)
+                    if (result.Properties["displayName"].Count > 0)
                     {
                         displayName = result.Properties["displayName"][0].ToString();
                     }
@@ -159,9 +159,16 @@ namespace ActiveDirectoryLib
                 return string.Empty;
 
             string userName = string.Empty;
-            var objAccount = new SecurityIdentifier(loginSID);
-            if (objAccount != null)
-                userName = objAccount.Translate(typeof(NTAccount)).ToString();
+            try
+            {
+                var objAccount = new SecurityIdentifier(loginSID);
+                if (objAccount != null)
+                    userName = objAccount.Translate(typeof(NTAccount)).ToString();
+            }
+            catch (Exception e)
+            {
+                LastError = e.Message;
+            }
             return userName;
         }
 
@@ -187,10 +194,12 @@ namespace ActiveDirectoryLib
             directorySearcher.PropertiesToLoad.Add("displayname");
             directorySearcher.PropertiesToLoad.Add("name");
             directorySearcher.PropertiesToLoad.Add("objectSid");
+            directorySearcher.PageSize = 1000;
 
+            SearchResultCollection results = null;
             try
             {
-                SearchResultCollection results = directorySearcher.FindAll();
+                results = directorySearcher.FindAll();
                 if (results != null)
                 {
                     for (int i = 0; i < results.Count; ++i)
@@ -235,6 +244,12 @@ namespace ActiveDirectoryLib
             catch (Exception e)
             {
                 LastError = e.Message;
+            }
+            finally
+            {
+                if (results != null)
+                    results.Dispose();
+                directorySearcher.Dispose();
             }
 
             IXMLDOMElement eUser;
@@ -308,6 +323,8 @@ namespace ActiveDirectoryLib
         public void GetServers(out DOMDocument xmlDoc)
         {
             xmlDoc = null;
+            var directorySearch = new DirectorySearcher();
+            SearchResultCollection results = null;
             try
             {
 
@@ -315,12 +332,11 @@ namespace ActiveDirectoryLib
                 var root = xmlDoc.createElement("Servers");
                 xmlDoc.appendChild(root);                
 
-                var directorySearch = new DirectorySearcher();
-
                 directorySearch.Filter = "(&(objectClass=Computer))";
                 directorySearch.PropertiesToLoad.Add("name");
+                directorySearch.PageSize = 1000;
 
-                var results = directorySearch.FindAll();
+                results = directorySearch.FindAll();
                 foreach (SearchResult result in results)
                 {
                     var propertyCollection = result.Properties["name"];
@@ -332,6 +348,12 @@ namespace ActiveDirectoryLib
             catch (Exception e)
             {
                 LastError = e.Message;
+            }
+            finally
+            {
+                if (results != null)
+                    results.Dispose();
+                directorySearch.Dispose();
             }
         }
 
