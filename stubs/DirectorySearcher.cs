@@ -102,7 +102,7 @@ namespace System.DirectoryServices
                     var values = new ResultPropertyValueCollection();
                     var attributeSchema = schema.getAttributeSchema(attribute.getBaseName());
                     if (attributeSchema != null && attributeSchema.SyntaxString == OctetStringSyntax)
-                        values.AddRange(attribute.ByteValueArray.Select(value => (object)Array.ConvertAll(value, b => (byte)b)));
+                        values.AddRange(attribute.ByteValueArray.Select(value => Array.ConvertAll(value, b => (byte)b)));
                     else
                         values.AddRange(attribute.StringValueArray);
                     result.Properties.Add(attribute.Name, values);
